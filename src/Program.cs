@@ -149,7 +149,7 @@ namespace UnityGameHook
                     }
 
                     type = assemblyDefinition.MainModule.GetType("WelcomeScript");
-                    method = type.Methods.Where(m => m.Name == "Start").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "Start").Single();
 
                     // If the first instruction is already a call named "Hook", the method counts
                     // as patched and nothing is inserted, so the hook is never called twice at
@@ -163,45 +163,45 @@ namespace UnityGameHook
                     }
 
                     type = assemblyDefinition.MainModule.GetType("YandereScript");
-                    method = type.Methods.Where(m => m.Name == "Start").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "Start").Single();
                     if (!(method.Body.Instructions[0].OpCode == OpCodes.Call && ((MethodReference)method.Body.Instructions[0].Operand).Name == "YanStart"))
                     {
                         processor = method.Body.GetILProcessor();
                         processor.InsertBefore(method.Body.Instructions[0], processor.Create(OpCodes.Call, assemblyDefinition.MainModule.ImportReference(hookType.GetMethod("YanStart"))));
                     }
-                    method = type.Methods.Where(m => m.Name == "SetUniform").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "SetUniform").Single();
                     // Setting the attributes replaces all flags, not just the access level, so any
                     // other flags the method had are cleared.
                     method.Attributes = MethodAttributes.Public;
-                    method = type.Methods.Where(m => m.Name == "UpdateHair").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "UpdateHair").Single();
                     method.Attributes = MethodAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("PrayScript");
-                    method = type.Methods.Where(m => m.Name == "Exit").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "Exit").Single();
                     method.Attributes = MethodAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("PauseScreenScript");
-                    method = type.Methods.Where(m => m.Name == "UpdateSelection").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "UpdateSelection").Single();
                     method.Attributes = MethodAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("DoorScript");
-                    method = type.Methods.Where(m => m.Name == "LockDoor").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "LockDoor").Single();
                     method.Attributes = MethodAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("PoseModeScript");
-                    method = type.Methods.Where(m => m.Name == "Exit").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "Exit").Single();
                     method.Attributes = MethodAttributes.Public;
-                    method = type.Methods.Where(m => m.Name == "UpdateHighlight").Single<MethodDefinition>();
+                    method = type.Methods.Where(m => m.Name == "UpdateHighlight").Single();
                     method.Attributes = MethodAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("WelcomeScript");
                     // Single throws when no field or more than one matches; any such throw goes to
                     // the catch below and triggers a restore and retry.
-                    FieldDefinition field = type.Fields.Where(m => m.Name == "FlashingLabels").Single<FieldDefinition>();
+                    FieldDefinition field = type.Fields.Where(m => m.Name == "FlashingLabels").Single();
                     field.Attributes = FieldAttributes.Public;
 
                     type = assemblyDefinition.MainModule.GetType("NotificationManagerScript");
-                    field = type.Fields.Where(m => m.Name == "NotificationMessages").Single<FieldDefinition>();
+                    field = type.Fields.Where(m => m.Name == "NotificationMessages").Single();
                     field.Attributes = FieldAttributes.Public;
 
                     // Leaves the loop only once every change is applied to the in-memory copy;
